@@ -53,7 +53,8 @@ public static partial class Updater
             }
         }
 
-        return Endpoint
+        // LANRONEX_UPDATE_URL points the check at another server, such as a test's on this machine.
+        return (Environment.GetEnvironmentVariable("LANRONEX_UPDATE_URL") ?? Endpoint)
             + "?v=" + CurrentVersion
             + (first ? "&first=1" : "");
     }

@@ -6,7 +6,7 @@ namespace Lanronex.Hardware;
 /// </summary>
 public sealed record DisplayInfo(
     string Adapter,   // GPU name the display hangs off
-    string AdapterId, // "vendor:device" — e.g. 10de:13c2
+    string AdapterId, // adapter device ID, a prefix of its PNP ID — e.g. PCI\VEN_10DE&DEV_13C2&SUBSYS_...&REV_A1
     int Width,        // native panel width
     int Height,       // native panel height
     int Hz,          // active refresh rate — currently-applied mode

@@ -54,7 +54,7 @@ public static class HardwareReader
             PowerPlan:    Safe(ReadPowerPlan, null),
             Displays:     displays,
             System:       Safe(ReadSystem, new SystemInfo("", "", "")),
-            GameSettings: Safe(ReadGameSettings, new GameSettings(AutoGameMode: 1, HardwareScheduling: -1)));
+            GameSettings: Safe(ReadGameSettings, new GameSettings(GameMode: 1, Hags: -1)));
     }
 
     // ---------------------------------------------------------------- CPU
@@ -133,10 +133,10 @@ public static class HardwareReader
                 CimDate(o, "DriverDate"),
                 memoryMb,
                 Safe(() => Pci.LargestMemoryRangeMb(pnp), 0L),
-                Outputs:         connected.Count,
-                DrivesPrimary:   connected.Any(d => d.Primary),
-                LinkWidth:       width,
-                LinkWidthActive: current));
+                Displays:        connected.Count,
+                Primary:         connected.Any(d => d.Primary),
+                LinkWidth:       current,
+                MaxLinkWidth:    width));
         }
 
         // The display feeding the user (see Displays.Read), not a display-adapter instance.
