@@ -17,20 +17,20 @@ public sealed class RegistryKey : IDisposable
     private readonly Dictionary<string, RegistryKey> _keys   = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, object>      _values = new(StringComparer.OrdinalIgnoreCase);
 
-    public RegistryKey? OpenSubKey(string name)
-    {
-        var key = this;
-        foreach (var part in name.Split('\\', StringSplitOptions.RemoveEmptyEntries))
-            if (!key._keys.TryGetValue(part, out key)) return null;
-        return key;
-    }
+    public RegistryKey? OpenSubKey(string name) => Walk(name, create: false);
 
-    public RegistryKey CreateSubKey(string name)
+    public RegistryKey CreateSubKey(string name) => Walk(name, create: true)!;
+
+    private RegistryKey? Walk(string name, bool create)
     {
         var key = this;
         foreach (var part in name.Split('\\', StringSplitOptions.RemoveEmptyEntries))
         {
-            if (!key._keys.TryGetValue(part, out var next)) key._keys[part] = next = new RegistryKey();
+            if (!key._keys.TryGetValue(part, out var next))
+            {
+                if (!create) return null;
+                key._keys[part] = next = new RegistryKey();
+            }
             key = next;
         }
         return key;
