@@ -352,7 +352,15 @@ namespace Lanronex
                 File.WriteAllBytes(dialog.FileName, bytes);
                 Post(new { type = "imageSaved" });
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                Post(new
+                {
+                    type = "error",
+                    message = T("De afbeelding is niet opgeslagen (" + ex.Message + ").",
+                        "The picture wasn’t saved (" + ex.Message + ").")
+                });
+            }
         }
 
         async System.Threading.Tasks.Task CheckForUpdate()
