@@ -4,7 +4,6 @@ using System.Net.Http;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
@@ -89,9 +88,6 @@ public static partial class Updater
         }
     }
 
-    [GeneratedRegex(@"^Lanronex-Setup-\d+\.\d+\.\d+\.exe$", RegexOptions.IgnoreCase)]
-    private static partial Regex SetupName();
-
     public static async Task<Release?> CheckAsync()
     {
         try
@@ -133,7 +129,7 @@ public static partial class Updater
             if (!Uri.TryCreate(release.Url, UriKind.Absolute, out var url)
                 || url.Scheme != Uri.UriSchemeHttps
                 || !url.Host.Equals("updates.example", StringComparison.OrdinalIgnoreCase)
-                || !SetupName().IsMatch(Path.GetFileName(url.AbsolutePath))
+                || !SetupNameRegex().IsMatch(Path.GetFileName(url.AbsolutePath))
                 || release.Sha256.Length != 64)
             {
                 return null;
