@@ -81,8 +81,8 @@ public static class HardwareReader
 
         var gpus = new List<GpuInfo>();
 
-        var screenW       = 0;
-        var screenVisible = 0;
+        var screenW = 0;
+        var screenH = 0;
 
         foreach (var o in Query("SELECT Name, PNPDeviceID, DriverVersion, DriverDate, AdapterRAM, CurrentHorizontalResolution, CurrentVerticalResolution FROM Win32_VideoController"))
         {
@@ -90,12 +90,12 @@ public static class HardwareReader
 
             // Read for every adapter, virtual ones included - a remote session's display is still
             // at least part of what the user is playing on.
-            if (Int(o, "CurrentVerticalResolution") > screenVisible)
+            if (Int(o, "CurrentVerticalResolution") > screenH)
             {
                 // Keeps the adapter with the tallest vertical resolution, and takes the width from
                 // that same adapter so the pair stays consistent.
-                screenVisible = Int(o, "CurrentVerticalResolution");
-                screenW       = Int(o, "CurrentHorizontalResolution");
+                screenH = Int(o, "CurrentVerticalResolution");
+                screenW = Int(o, "CurrentHorizontalResolution");
             }
 
             // Adapters filtered here are still counted above for screen size, which is why that
@@ -125,7 +125,7 @@ public static class HardwareReader
 
             // Link width is probed apart from the rest, so a failed PCI read gives 0/0 for this
             // adapter without losing the GPU entry.
-            var (width, current) = Safe(() => Pci.LinkWidth(pnp), (0, 0));
+            var (maxWidth, current) = Safe(() => Pci.LinkWidth(pnp), (0, 0));
 
             gpus.Add(new GpuInfo(
                 name,
@@ -136,7 +136,7 @@ public static class HardwareReader
                 Displays:        connected.Count,
                 Primary:         connected.Any(d => d.Primary),
                 LinkWidth:       current,
-                MaxLinkWidth:    width));
+                MaxLinkWidth:    maxWidth));
         }
 
         // The display feeding the user (see Displays.Read), not a display-adapter instance.
@@ -146,7 +146,7 @@ public static class HardwareReader
         // stay 0.
         var screen  = primary != null
             ? new ScreenInfo(primary.Width, primary.Height, primary.Hz, primary.MaxHz)
-            : new ScreenInfo(screenW, screenVisible, 0, 0);
+            : new ScreenInfo(screenW, screenH, 0, 0);
 
         return (gpus, screen);
     }
