@@ -290,7 +290,7 @@ namespace Lanronex
                 {
                     // The hardware read runs on the thread pool so the window stays responsive.
                     // The result and any error are then posted from the UI thread.
-                    var scan = await System.Threading.Tasks.Task.Run<HardwareScan>(HardwareReader.Read);
+                    var scan = await System.Threading.Tasks.Task.Run(HardwareReader.Read);
                     Post(new { type = "scan", scan });
                 }
                 catch (Exception ex)
@@ -405,7 +405,7 @@ namespace Lanronex
         {
             // Messages sent before the web view exists are dropped. Web defaults give camelCase
             // names, so for example "percent" stays "percent".
-            Web.CoreWebView2?.PostWebMessageAsJson(System.Text.Json.JsonSerializer.Serialize<object>(message, Json));
+            Web.CoreWebView2?.PostWebMessageAsJson(System.Text.Json.JsonSerializer.Serialize(message, Json));
         }
 
         static CoreWebView2WebResourceResponse Serve(CoreWebView2Environment env, string uri)

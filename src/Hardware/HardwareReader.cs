@@ -115,7 +115,7 @@ public static class HardwareReader
             // AdapterRAM is a uint32 and tops out at 4 GB.
             var memoryMb = vram.TryGetValue(name, out var reg)
                 ? reg
-                : (o["AdapterRAM"] is uint direct ? (long)direct / 1048576 : 0);
+                : (o["AdapterRAM"] is uint direct ? direct / 1048576 : 0);
 
             // An adapter drives a display when its PNP ID begins with that display's adapter ID.
             // Displays with an empty ID are skipped, since every string starts with the empty
