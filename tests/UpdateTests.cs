@@ -8,7 +8,8 @@ using Xunit;
 
 namespace Lanronex.Tests;
 
-// The update jobs against the stand-in update server; this test build's own version is 1.0.0.
+// The update check and download against the stand-in update server; this test build's own
+// version is 1.0.0.
 public class UpdateTests : IDisposable
 {
     readonly UpdateServer _server = new();
